@@ -1,8 +1,7 @@
 using System;
 using System.Collections;
 using AccessLogic;
-using AccessLogic.AccessEntities.Moviments;
-using AccessLogic.AccessDevices.BioDevice;
+using static AccessLogic.AccessEntities.Moviments;
 using DeviceConnections;
 using AccessLogic.AccessDevices;
 using System.Collections.Generic;

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using AccessLogic;
+using AccessUtils;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AccessTrack.Tests
+{
+    /// <summary>A fresh database built from schema.sql for the test run; emptied before each test.</summary>
+    public abstract class TestDatabase : IDisposable
+    {
+        public const string ClientId = "AccessTrack";
+        private static bool _created;
+        private readonly List<TcpListener> _terminals = new List<TcpListener>();
+
+        protected TestDatabase()
+        {
+            if (!_created)
+            {
+                Db.ExecuteNonQuery("Maintenance", "DROP DATABASE IF EXISTS accesstrack_test WITH (FORCE)");
+                Db.ExecuteNonQuery("Maintenance", "CREATE DATABASE accesstrack_test");
+                Db.ExecuteNonQuery(ClientId, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
+                _created = true;
+            }
+            string tables = string.Join(", ", Db.GetDataTable(ClientId, "SELECT tablename FROM pg_tables WHERE schemaname = 'public'").Rows.Cast<DataRow>().Select(r => r[0]));
+            Db.ExecuteNonQuery(ClientId, "TRUNCATE " + tables);
+        }
+
+        protected static void Sql(string sql, params object[] args) => Db.ExecuteNonQuery(ClientId, sql, args);
+
+        protected static object Scalar(string sql, params object[] args) => Db.ExecuteScalar(ClientId, sql, args);
+
+        protected static string NewId() => Guid.NewGuid().ToString();
+
+        /// <summary>A device row; reachable devices get a port on which something listens on this machine.</summary>
+        protected string AddDevice(string model, bool reachable = true, string type = null, string extraColumns = "", params object[] extraValues)
+        {
+            string id = NewId();
+            int port = 1;
+            if (reachable)
+            {
+                TcpListener terminal = new TcpListener(IPAddress.Loopback, 0);
+                terminal.Start();
+                _terminals.Add(terminal);
+                port = ((IPEndPoint)terminal.LocalEndpoint).Port;
+            }
+            object[] values = new object[] { id, model + " " + port, type ?? Oids.oidDevicesType, model, port }.Concat(extraValues).ToArray();
+            Sql("INSERT INTO devices (idDevices, name, type, model, port" + extraColumns + ") VALUES (" +
+                string.Join(", ", values.Select((v, i) => "@p" + i)) + ")", values);
+            return id;
+        }
+
+        protected static string AddEmployee(int number, string password = "", bool enabled = true)
+        {
+            return (string)Scalar("INSERT INTO employees (number, name, password, enabled) VALUES (@p0, @p1, @p2, @p3) RETURNING idEmployees",
+                number, "Funcionário " + number, password, enabled);
+        }
+
+        /// <summary>A time zone with one block, every day of the week and on holidays.</summary>
+        protected static string AddTimeZone(TimeSpan start, TimeSpan stop)
+        {
+            string id = NewId();
+            for (int day = 0; day <= 7; day++)
+                Sql("INSERT INTO timeZonesSchedules (idTimeZones, dayOfWeek, startHour, stopHour) VALUES (@p0, @p1, @p2, @p3)", id, day, start, stop);
+            return id;
+        }
+
+        public void Dispose()
+        {
+            _terminals.ForEach(t => t.Stop());
+        }
+    }
+}

@@ -205,17 +205,20 @@ namespace DeviceConnections
             });
         }
 
-        public bool SetUserCard(int enrollNumber, string card)
+        /// <summary>A change to a user: an Inbio panel takes it even for a user still pending, other terminals need the user.</summary>
+        private bool ApplyToUser(int enrollNumber, Action<DataRow> change)
         {
-            if (Users.Rows.Find(enrollNumber) == null) return Fail("Utilizador " + enrollNumber + " não existe no terminal");
-            return Apply(() => Users.Rows.Find(enrollNumber)["card"] = card);
+            if (!IsInbioPanel && Users.Rows.Find(enrollNumber) == null) return Fail("Utilizador " + enrollNumber + " não existe no terminal");
+            return Apply(() =>
+            {
+                DataRow row = Users.Rows.Find(enrollNumber);
+                if (row != null) change(row);
+            });
         }
 
-        public bool DeleteUser(int enrollNumber)
-        {
-            if (Users.Rows.Find(enrollNumber) == null) return Fail("Utilizador " + enrollNumber + " não existe no terminal");
-            return Apply(() => Users.Rows.Remove(Users.Rows.Find(enrollNumber)));
-        }
+        public bool SetUserCard(int enrollNumber, string card) => ApplyToUser(enrollNumber, row => row["card"] = card);
+
+        public bool DeleteUser(int enrollNumber) => ApplyToUser(enrollNumber, row => Users.Rows.Remove(row));
 
         /// <summary>The users of the terminal (enrollNumber 0: all of them).</summary>
         public DataTable GetUsers(int enrollNumber)

@@ -3,9 +3,9 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
-using System.Web;
 
 namespace HttpDevices
 {
@@ -42,7 +42,9 @@ namespace HttpDevices
                 }
                 else if (context.Request.Url.AbsolutePath == "/updatehtmltemplate")
                 {
-                    NameValueCollection form = HttpUtility.ParseQueryString(body);
+                    NameValueCollection form = new NameValueCollection();
+                    foreach (string[] field in body.Split('&').Select(f => f.Split(new[] { '=' }, 2)))
+                        form[Uri.UnescapeDataString(field[0].Replace('+', ' '))] = field.Length > 1 ? Uri.UnescapeDataString(field[1].Replace('+', ' ')) : "";
                     Text = form["text"];
                     Description = form["description"];
                     answer = "OK";

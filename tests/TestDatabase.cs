@@ -24,6 +24,7 @@ namespace AccessTrack.Tests
         {
             if (!_created)
             {
+                log4net.Config.BasicConfigurator.Configure();
                 Db.ExecuteNonQuery("Maintenance", "DROP DATABASE IF EXISTS accesstrack_test WITH (FORCE)");
                 Db.ExecuteNonQuery("Maintenance", "CREATE DATABASE accesstrack_test");
                 Db.ExecuteNonQuery(ClientId, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql")));
@@ -38,6 +39,22 @@ namespace AccessTrack.Tests
         protected static object Scalar(string sql, params object[] args) => Db.ExecuteScalar(ClientId, sql, args);
 
         protected static string NewId() => Guid.NewGuid().ToString();
+
+        protected static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        protected static string AddVisitor(int number, string card = null)
+        {
+            string id = (string)Scalar("INSERT INTO visitors (number, name) VALUES (@p0, @p1) RETURNING idVisitors", number, "Visitante " + number);
+            if (card != null) Sql("INSERT INTO visitorCardRequisition (idVisitors, cardNumber) VALUES (@p0, @p1)", id, card);
+            return id;
+        }
 
         /// <summary>A device row; reachable devices get a port on which something listens on this machine.</summary>
         protected string AddDevice(string model, bool reachable = true, string type = null, string extraColumns = "", params object[] extraValues)
@@ -72,9 +89,39 @@ namespace AccessTrack.Tests
             return id;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _terminals.ForEach(t => t.Stop());
+        }
+    }
+}
+
+namespace AccessTrack.Tests
+{
+    /// <summary>Tests of the jobs of the program: the data first, then the program as its start builds it.</summary>
+    public abstract class ProgramTest : TestDatabase
+    {
+        protected AccessLogic.AccessTrack Track { get; private set; }
+        protected AccessTrackControlManager.AccessControlManager Manager { get; private set; }
+
+        protected void Start()
+        {
+            Track = new AccessLogic.AccessTrack(ClientId);
+            Manager = new AccessTrackControlManager.AccessControlManager(Track);
+        }
+
+        protected DeviceConnections.DeviceConnection Terminal(string idDevice) => (DeviceConnections.DeviceConnection)Track.Devs.AllDevices[idDevice];
+
+        protected static int Count(string table, string where = "true", params object[] args) =>
+            Convert.ToInt32(Scalar("SELECT count(*) FROM " + table + " WHERE " + where, args));
+
+        protected static void AddCommand(string idDevice, string type, string command) =>
+            Sql("INSERT INTO commandsDevices (idDevices, idCommandsDevicesType, command) VALUES (@p0, @p1, @p2)", idDevice, type, command);
+
+        public override void Dispose()
+        {
+            Manager?.Dispose();
+            base.Dispose();
         }
     }
 }

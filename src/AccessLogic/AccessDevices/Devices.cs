@@ -185,7 +185,7 @@ namespace AccessLogic.AccessDevices
         /// <summary>The last register of each people counter in the list ("'id1', 'id2'").</summary>
         public DataTable GetLastCountPeopleRegisterByDevices(string idDevicesInList) =>
             Db.GetDataTable(_clientId, "SELECT DISTINCT ON (idDevices) entryValue, exitValue FROM countPeople WHERE idDevices = ANY(@p0) ORDER BY idDevices, date DESC, idCountPeople DESC",
-                idDevicesInList.Split(',').Select(id => id.Trim().Trim('\'')).ToArray());
+                (object)idDevicesInList.Split(',').Select(id => id.Trim().Trim('\'')).ToArray());
 
         public DataTable GetTaskManagementByCode(string code) => Db.GetDataTable(_clientId, "SELECT * FROM taskManagement WHERE code = @p0", code);
 

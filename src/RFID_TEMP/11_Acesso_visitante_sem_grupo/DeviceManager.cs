@@ -249,6 +249,7 @@ namespace AccessTrackControlManager
                         _devicesKeyManagers.Add(device.IdDevice, keyManag);
                     }
 
+                    _deviceList.Add(device.IdDevice, device);
                     RegisterEvents(device, devType);
                 }
                 else

@@ -84,7 +84,7 @@ namespace DeviceConnections
         public event EventHandler<LprPlateReceived> OnLprPlateReceived;
         public event EventHandler<CountPeopleReceived> OnCountPeopleReceived;
 
-        public static DataTable NewUsersTable()
+        private static DataTable NewUsersTable()
         {
             DataTable t = new DataTable("users");
             t.Columns.Add("dwEnrollNumber", typeof(int));
@@ -297,7 +297,7 @@ namespace DeviceConnections
             {
                 reset();
                 DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
-                while (taken() == null && DateTime.Now < end) Monitor.Wait(_waitLock, end - DateTime.Now > TimeSpan.Zero ? end - DateTime.Now : TimeSpan.Zero);
+                for (TimeSpan left = end - DateTime.Now; taken() == null && left > TimeSpan.Zero; left = end - DateTime.Now) Monitor.Wait(_waitLock, left);
                 return taken();
             }
         }

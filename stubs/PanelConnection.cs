@@ -7,17 +7,16 @@ namespace PanelDeviceConnection
 {
     public class PanelConnection
     {
+        private readonly int _port;
         private TcpClient _client;
 
         public PanelConnection(string ipPanel, int port)
         {
             IpPanel = ipPanel;
-            Port = port;
+            _port = port;
         }
 
         public string IpPanel { get; }
-        public int Port { get; }
-        public bool Connected => _client != null && _client.Connected;
 
         public event EventHandler OnConnect;
         public event EventHandler OnDisconnect;
@@ -27,7 +26,7 @@ namespace PanelDeviceConnection
         {
             try
             {
-                using (TcpClient probe = new TcpClient()) return probe.ConnectAsync(IpPanel, Port).Wait(1000) && probe.Connected;
+                using (TcpClient probe = new TcpClient()) return probe.ConnectAsync(IpPanel, _port).Wait(1000) && probe.Connected;
             }
             catch { return false; }
         }
@@ -37,7 +36,7 @@ namespace PanelDeviceConnection
             try
             {
                 _client = new TcpClient();
-                if (!_client.ConnectAsync(IpPanel, Port).Wait(1000)) throw new TimeoutException();
+                if (!_client.ConnectAsync(IpPanel, _port).Wait(1000)) throw new TimeoutException();
                 OnConnect?.Invoke(this, EventArgs.Empty);
             }
             catch

@@ -238,7 +238,7 @@ namespace AccessTrackControlManager
                         DateTime.Now, Oids.oidCity, "-1", Oids.oidCountry, DateTime.Now, Oids.oidNationality, "", "", "", Oids.oidCity, Oids.oidCountry, "", "", "", "", "", password,
                         "", "", "", "", "", "", enabled, "", "-1", true, "-1", "", enabled, DateTime.Now, false, false, "", 0, "", "", "", "", new DateTime(2000, 1, 1),
                         new DateTime(2000, 1, 1), new DateTime(2100, 12, 31), new DateTime(2100, 12, 31));
-                    if (idEmployee.Length > 2)
+                    if (!idEmployee.StartsWith("-"))
                         _acTrack.Devs.AddUserToDevice(idDevice, idEmployee, (int)user["doors"], (int)user["privilege"], password != "" ? 1 : 0, user["card"].ToString() != "" ? 1 : 0,
                             0, 0, 0, enabled ? 1 : 0, number);
                 }

@@ -26,14 +26,14 @@ namespace AccessLogic
                 return;
             }
             Doors door = Doors.GetDoor(clientId, idDevice, inOutStatus == 1 ? Oids.oidDoorMovimentTypeExit : Oids.oidDoorMovimentTypeEntry);
-            if (HasEmployeeAccess(clientId, employees, (int)employee.Rows[0]["number"], idDevice, movementDate, door, new Parameters(clientId)))
+            if (HasEmployeeAccess(employees, (int)employee.Rows[0]["number"], idDevice, movementDate, door, new Parameters(clientId)))
             {
                 idDeviceOut = door.IdDeviceRelay;
                 relayToUnlock = door.RelayNumber;
             }
         }
 
-        private static bool HasEmployeeAccess(string clientId, Employees employees, int number, string idDevice, DateTime date, Doors door, Parameters param) =>
+        private static bool HasEmployeeAccess(Employees employees, int number, string idDevice, DateTime date, Doors door, Parameters param) =>
             employees.HasEmployeeAccess(number, idDevice, date, 0, door, param.AllowAccessOnHolidays, param.AllowAccessOnVacations, param.AllowAccessOnAbsences, true,
                 param.ToleranceEntry, param.ToleranceOut, true, true, -1, -1, -1, 0, "-1", false, false);
 
@@ -56,7 +56,7 @@ namespace AccessLogic
             DateTime now = DateTime.Now;
             Doors door = Doors.GetDoor(clientId, idDevice, Oids.oidDoorMovimentTypeEntry);
             bool granted = owner.Rows[0]["employee"] != DBNull.Value
-                ? HasEmployeeAccess(clientId, new Employees(clientId), (int)owner.Rows[0]["employee"], idDevice, now, door, param)
+                ? HasEmployeeAccess(new Employees(clientId), (int)owner.Rows[0]["employee"], idDevice, now, door, param)
                 : new Visitors(clientId).HasVisitorAccess((int)owner.Rows[0]["visitor"], idDevice, now, 0, door, param.AllowAccessOnHolidays, true, false, param.ToleranceEntry,
                     param.ToleranceOut, true, "", param.IsAntiPassback, -1, false, Oids.oidDevicesTypeLPR, false) >= 0;
             if (!granted) return;

@@ -19,19 +19,14 @@ namespace AccessTrackControlManager
 
         #region Devices
 
-        /// <summary>The device of the list, connected first when it is enabled; null when it is unknown or cannot be reached.</summary>
+        /// <summary>The device of the list, connected first (ConnectDevice) when it is enabled; null when it is unknown or cannot be reached.</summary>
         private DeviceConnection ConnectedDevice(string idDevice)
         {
             DeviceConnection device = idDevice == null ? null : (DeviceConnection)_deviceList[idDevice];
-            if (device == null)
+            if (device != null && device.Enable && !device.Connected) ConnectDevice(idDevice, false);
+            if (device == null || !device.Connected)
             {
-                AccessUtils.AccessUtils.Log.Warn("Device not in the list: " + idDevice);
-                return null;
-            }
-            if (device.Enable && !device.Connected) device.ConnectEthernet();
-            if (!device.Connected)
-            {
-                AccessUtils.AccessUtils.Log.Warn("Device not connected: " + device.Name + " " + device.LastErrorString);
+                AccessUtils.AccessUtils.Log.Warn("Device not connected: " + idDevice + " " + device?.LastErrorString);
                 return null;
             }
             UpdateDeviceLastCommunication(idDevice);

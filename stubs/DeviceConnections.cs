@@ -17,13 +17,15 @@ namespace DeviceConnections
     {
         public enum DevicesType
         {
-            Unknown1, Anviz, ColossusPCBOX, ControlCardKimaldi, DEVTYPE_BIOMETRIC, DEVTYPE_CACCESS3, InbioArc, InbioFaceStation, InbioPro,
-            KDEV_ID20, KDEV_ID30, Kimaldi24Combined, Kimaldi32Combined, Kimaldi64Combined, Kimaldi8Op16Ip, Kimaldi8Op8Ip, KimaldiKeyboard,
+            Anviz, ColossusPCBOX, ControlCardKimaldi, DEVTYPE_BIOMETRIC, DEVTYPE_CACCESS3, InbioArc, InbioFaceStation, InbioPro,
+            KDEV_ID20, KDEV_ID30, Kimaldi24Combined, Kimaldi64Combined, Kimaldi8Op16Ip, Kimaldi8Op8Ip, KimaldiKeyboard,
             Multiscan, MultiscanGefran, PCBoxTV, Suprema, SupremaBioMini, SupremaBioentryPlus, SupremaBiolite, SupremaBioliteN2,
             SupremaBiostar1, SupremaBiostar2, SupremaBiostationA2, SupremaBiostationL2, SupremaDuoS, SupremaFaceStation2,
             SupremaFingerCardController, SupremaSecuredoorBnt20, SupremaSecuredoorBnt200, SupremaSlave, SupremaSync, SupremaXpass,
             UHFIndusthinoAR88L, USB100LPR, USB100PeopleCounter, Virdi208, VirdiAC25Inox, VirdiServerBiometric, ZKInbioEntryAccess,
-            ZkTecoC3BioAccessPanel, _DEV_C3, _DEV_INBIO160_INBIO260
+            ZkTecoC3BioAccessPanel, _DEV_C3, _DEV_INBIO160_INBIO260,
+            // the Kimaldi readers under the names UnregisterEvents gives them
+            Unknown1 = ControlCardKimaldi, Kimaldi32Combined = KimaldiKeyboard
         }
 
         public enum TimeTrackDevicesType { None, ColossusPCBOX, K_ID20, K_ID30, LPRACCESS, Virdi }

@@ -102,19 +102,25 @@ namespace AccessTrack.Tests
         }
 
         [Fact]
-        public void RebuildDevicesBuildsTheDeviceListAgain()
+        public void RebuildDevicesBuildsTheDevicesAgainFromTheDatabase()
         {
-            string device = AddDevice("ZkTecoC3BioAccessPanel");
+            string reader = AddDevice("ControlCardKimaldi");
+            Doors(reader, 1, 2);
+            Employee(5, "C5");
             Start();
-            AddCommand(device, Oids.oidCommandsRebuildDevices, "");
-            DeviceConnection terminal = Terminal(device);
+            AddCommand(reader, Oids.oidCommandsRebuildDevices, "");
+            string added = AddDevice("ZkTecoC3BioAccessPanel");
+            DeviceConnection before = Terminal(reader);
 
             Manager.CheckCommands();
 
-            Assert.True(terminal.Connected);
             Assert.True(Done(Oids.oidCommandsRebuildDevices));
-            Manager.GrantAccessDevice(device, 1);
-            Assert.Equal(1, terminal.RelayPulses[1]);
+            Assert.False(before.Connected);
+            Terminal(reader).PresentCard("C5");
+            Assert.Equal(1, Terminal(reader).RelayPulses[1]);
+            Assert.Equal(1, Count("employeeMoviments"));
+            Assert.True(Manager.GrantAccessDevice(added, 1));
+            Assert.True(Terminal(added).Connected);
         }
 
         [Fact]

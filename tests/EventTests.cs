@@ -16,26 +16,12 @@ namespace AccessTrack.Tests
     {
         private const string Pragal = "d3ccff05-4988-43a9-994c-926d6b1c3940", Fogueteiro = "2b0d4069-7583-4add-8b11-dcd6edf49043";
 
-        private static string AllDay() => AddTimeZone(TimeSpan.Zero, new TimeSpan(23, 59, 59));
-
-        private static string Employee(int number, string card = null, string password = "")
-        {
-            string id = AddEmployee(number, password);
-            Sql("INSERT INTO employeesTimeZones (idEmployees, idTimeZones) VALUES (@p0, @p1)", id, AllDay());
-            if (card != null) Sql("INSERT INTO rfidCards (idEmployees, cardNumber) VALUES (@p0, @p1)", id, card);
-            return id;
-        }
-
         private static string Visitor(int number, string card = null)
         {
             string id = AddVisitor(number, card);
             Sql("INSERT INTO visitorsTimeZones (idVisitors, idTimeZones) VALUES (@p0, @p1)", id, AllDay());
             return id;
         }
-
-        private static void Doors(string device, int entryRelay, int exitRelay) =>
-            Sql("INSERT INTO doors (idDevices, doorType, relayNumber, doorMovimentType) VALUES (@p0, 1, @p1, @p2), (@p0, 2, @p3, @p4)",
-                device, entryRelay, Oids.oidDoorMovimentTypeEntry, exitRelay, Oids.oidDoorMovimentTypeExit);
 
         private static string MovInfos(string table) => (string)Scalar("SELECT string_agg(movInfo, ',' ORDER BY date) FROM " + table);
 
@@ -85,15 +71,19 @@ namespace AccessTrack.Tests
         {
             string anviz = AddDevice("Anviz", true, null, ", idAnviz", "77");
             string virdi = AddDevice("VirdiServerBiometric", true, null, ", number", "3");
+            AddDevice("VirdiServerBiometric", true, null, ", number", "4");
+            Sql("UPDATE devices SET port = (SELECT port FROM devices WHERE idDevices = @p0) WHERE model = 'VirdiServerBiometric'", virdi);
             Employee(5);
             Start();
 
             Terminal(anviz).IdentifyUser(5, 1);
             Terminal(virdi)._virdiServer.Log(3, "5", DateTime.Now.AddSeconds(-1));
+            Terminal(virdi)._virdiServer.Log(3, "99", DateTime.Now);
 
             Assert.Equal(1, Pulses(Terminal(anviz), 1));
             Assert.Equal(1, Pulses(Terminal(virdi), 1));
             Assert.Equal(2, Count("employeeMoviments", "movimentType = @p0", Oids.oidMovimentsTypeAccessGranted));
+            Assert.Equal(3, Count("employeeMoviments"));
         }
 
         [Fact]
@@ -188,12 +178,14 @@ namespace AccessTrack.Tests
         }
 
         [Fact]
-        public void ExitButtonOpensTheExitDoorAndParkingSensorsCountTheLot()
+        public void ExitButtonOpensTheExitDoorParkingSensorsCountTheLotAndAFullLotTurnsCardsAway()
         {
-            string lot = (string)Scalar("INSERT INTO parkingLots (maxCapacity) VALUES (10) RETURNING idParkingLots");
+            string lot = (string)Scalar("INSERT INTO parkingLots (maxCapacity) VALUES (1) RETURNING idParkingLots");
             string reader = AddDevice("ControlCardKimaldi", true, null, ", idParkingLots", lot);
             Doors(reader, 1, 2);
             Sql("INSERT INTO parkingLotSensors VALUES (@p0, 1, @p1, 1), (@p0, 2, @p1, 2)", reader, lot);
+            Employee(5, "C5");
+            Sql("UPDATE employees SET groupCode = '02' WHERE idEmployees = @p0", Employee(6, "C6"));
             Start();
             DeviceConnection controller = Terminal(reader);
 
@@ -205,6 +197,13 @@ namespace AccessTrack.Tests
             Assert.Equal(0, Scalar("SELECT actualOcupation FROM parkingLots"));
             controller.ChangeDigitalInputs(new Hashtable { { 1, 1 }, { 2, 0 }, { 3, 0 }, { 4, 0 } });
             Assert.Equal(1, Scalar("SELECT actualOcupation FROM parkingLots"));
+
+            // the lot is full: only group "02" enters
+            controller.PresentCard("C5");
+            controller.PresentCard("C6");
+            Assert.Equal(1, Pulses(controller, 1));
+            Assert.Equal(1, Scalar("SELECT actualOcupation FROM parkingLots"));
+            Assert.Equal("Acesso negado (parque cheio),Acesso permitido", MovInfos("employeeMoviments"));
         }
 
         [Fact]
@@ -289,7 +288,7 @@ namespace AccessTrack.Tests
                 Terminal(dropped).Disconnect();
                 Terminal(uhf).ReadTagUHF("C5");
 
-                Assert.Equal(3, Count("devices", "lastCommunication IS NOT NULL"));
+                Assert.Equal(2, Count("devices", "lastCommunication IS NOT NULL"));
                 Sql("UPDATE devices SET lastCommunication = NULL");
                 Terminal(dropped).ConnectEthernet();
                 Assert.Equal(1, Count("devices", "lastCommunication IS NOT NULL AND idDevices = @p0", dropped));

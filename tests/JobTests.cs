@@ -134,6 +134,9 @@ namespace AccessTrack.Tests
         public void CheckDevicesAndReconnectDevicesConnectTerminalsThatDropped()
         {
             string device = AddDevice("ZkTecoC3BioAccessPanel");
+            string reader = AddDevice("Unknown1");
+            Doors(reader, 1, 2);
+            Employee(5, "C5");
             Start();
             DeviceConnection terminal = Terminal(device);
 
@@ -143,8 +146,11 @@ namespace AccessTrack.Tests
 
             terminal.Disconnect();
             Manager.ReconnectDevices();
-            Assert.True(terminal.Connected);
+            Assert.True(Terminal(device).Connected);
             Assert.True(Manager.GrantAccessDevice(device, 1));
+            Terminal(reader).PresentCard("C5");
+            Assert.Equal(1, Terminal(reader).RelayPulses[1]);
+            Assert.Equal(1, Count("employeeMoviments"));
         }
 
         [Fact]
@@ -156,10 +162,12 @@ namespace AccessTrack.Tests
             AddEmployee(5);
             Start();
 
-            Manager.CloseAndClean();
-            Terminal(device).IdentifyUser(5, 1);
+            DeviceConnection terminal = Terminal(device);
 
-            Assert.False(Terminal(device).Connected);
+            CloseAndClean();
+            terminal.IdentifyUser(5, 1);
+
+            Assert.False(terminal.Connected);
             Assert.Equal(1, Count("commandsDevices"));
             Assert.Equal(0, Count("employeeMoviments"));
         }
@@ -237,14 +245,14 @@ namespace AccessTrack.Tests
                 "VALUES (@p0, @p1, 5, 0, 0, 1, 0, 0, 0, 0, 1)", device, employee);
             Start();
             Track.Devs.UpdatePushServerLicence(10, 0);
-            Terminal(device).SetUser(9, "Zé", "", "", 0, true, 0, "", null, null, null);
+            Terminal(device).SetUser(9, "Zé", "", "C9", 0, true, 0, "", null, null, null);
             Terminal(device).SetUser(5, "old", "", "", 0, false, 0, "", null, null, null);
 
             Manager.ProcessUsersOnDevices(true);
 
             Assert.Equal("Zé", Scalar("SELECT name FROM employees WHERE number = 9"));
-            Assert.Equal(new[] { "5 Funcionário 5 55", "9 Zé " }, Terminal(device).GetUsers(0).Rows.Cast<DataRow>().OrderBy(r => r["dwEnrollNumber"])
-                .Select(r => r["dwEnrollNumber"] + " " + r["name"] + " " + r["password"]));
+            Assert.Equal(new[] { "5 Funcionário 5 55 ", "9 Zé  C9" }, Terminal(device).GetUsers(0).Rows.Cast<DataRow>().OrderBy(r => r["dwEnrollNumber"])
+                .Select(r => r["dwEnrollNumber"] + " " + r["name"] + " " + r["password"] + " " + r["card"]));
             Assert.Equal(2, Count("usersDevices"));
         }
 

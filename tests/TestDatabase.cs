@@ -103,6 +103,7 @@ namespace AccessTrack.Tests
     {
         protected AccessLogic.AccessTrack Track { get; private set; }
         protected AccessTrackControlManager.AccessControlManager Manager { get; private set; }
+        private bool _closed;
 
         protected void Start()
         {
@@ -112,6 +113,29 @@ namespace AccessTrack.Tests
 
         protected DeviceConnections.DeviceConnection Terminal(string idDevice) => (DeviceConnections.DeviceConnection)Track.Devs.AllDevices[idDevice];
 
+        protected static string AllDay() => AddTimeZone(TimeSpan.Zero, new TimeSpan(23, 59, 59));
+
+        /// <summary>An employee who may pass at any time, with that card.</summary>
+        protected static string Employee(int number, string card = null, string password = "")
+        {
+            string id = AddEmployee(number, password);
+            Sql("INSERT INTO employeesTimeZones (idEmployees, idTimeZones) VALUES (@p0, @p1)", id, AllDay());
+            if (card != null) Sql("INSERT INTO rfidCards (idEmployees, cardNumber) VALUES (@p0, @p1)", id, card);
+            return id;
+        }
+
+        /// <summary>The entry door (door type 1) and the exit door (door type 2) of the device.</summary>
+        protected static void Doors(string device, int entryRelay, int exitRelay) =>
+            Sql("INSERT INTO doors (idDevices, doorType, relayNumber, doorMovimentType) VALUES (@p0, 1, @p1, @p2), (@p0, 2, @p3, @p4)",
+                device, entryRelay, Oids.oidDoorMovimentTypeEntry, exitRelay, Oids.oidDoorMovimentTypeExit);
+
+        /// <summary>The program's own CloseAndClean, which the test's end then leaves out.</summary>
+        protected void CloseAndClean()
+        {
+            Manager.CloseAndClean();
+            _closed = true;
+        }
+
         protected static int Count(string table, string where = "true", params object[] args) =>
             Convert.ToInt32(Scalar("SELECT count(*) FROM " + table + " WHERE " + where, args));
 
@@ -120,6 +144,7 @@ namespace AccessTrack.Tests
 
         public override void Dispose()
         {
+            if (!_closed) Manager?.CloseAndClean(); // ends the device manager's timers and connections
             Manager?.Dispose();
             base.Dispose();
         }

@@ -54,7 +54,7 @@ namespace AccessTrackControlManager
                 if (device.Enable && !device.IsAdms && !device.Connected)
                 {
                     AccessUtils.AccessUtils.Log.Debug("CheckDevices: reconnect " + device.Name);
-                    device.ConnectEthernet();
+                    ConnectDevice(device.IdDevice, false);
                 }
             }
         }
@@ -227,15 +227,16 @@ namespace AccessTrackControlManager
                         AccessUtils.AccessUtils.Log.Warn("Database already reach limit of users, ignore insert of " + number);
                         break;
                     }
-                    string password = user["password"].ToString();
+                    string password = user["password"].ToString(), card = user["card"].ToString();
                     bool enabled = (bool)user["enabled"];
                     string idEmployee = _acTrack.Employees.AddOrUpdateEmployee(number, user["name"].ToString(), 0, DateTime.Now.AddYears(-20), Oids.oidDepartment, "-1", "-1",
                         DateTime.Now, Oids.oidCity, "-1", Oids.oidCountry, DateTime.Now, Oids.oidNationality, "", "", "", Oids.oidCity, Oids.oidCountry, "", "", "", "", "", password,
                         "", "", "", "", "", "", enabled, "", "-1", true, "-1", "", enabled, DateTime.Now, false, false, "", 0, "", "", "", "", new DateTime(2000, 1, 1),
                         new DateTime(2000, 1, 1), new DateTime(2100, 12, 31), new DateTime(2100, 12, 31));
-                    if (!idEmployee.StartsWith("-"))
-                        _acTrack.Devs.AddUserToDevice(idDevice, idEmployee, (int)user["doors"], (int)user["privilege"], password != "" ? 1 : 0, user["card"].ToString() != "" ? 1 : 0,
-                            0, 0, 0, enabled ? 1 : 0, number);
+                    if (idEmployee.StartsWith("-")) continue;
+                    if (card != "") _acTrack.Cards.AddRFID_Card(number, card, true, Devices.GetDeviceTypeOids(device.DeviceType), card, 0, (int)user["customID"], "");
+                    _acTrack.Devs.AddUserToDevice(idDevice, idEmployee, (int)user["doors"], (int)user["privilege"], password != "" ? 1 : 0, card != "" ? 1 : 0,
+                        0, 0, 0, enabled ? 1 : 0, number);
                 }
             }
 
@@ -386,7 +387,6 @@ namespace AccessTrackControlManager
         private void _device_OnErrorConnectingDevice(object sender, string idDevice)
         {
             AccessUtils.AccessUtils.Log.Warn("Error connecting device " + idDevice + ": " + ((DeviceConnection)sender).LastErrorString);
-            UpdateDeviceLastCommunication(idDevice);
         }
 
         /// <summary>The exit button of a Kimaldi reader opens its exit door.</summary>
@@ -448,7 +448,11 @@ namespace AccessTrackControlManager
 
         private void RefreshGateReader(DeviceConnection device)
         {
-            if (device.Enable && !device.Connected && device.ConnectEthernet()) device.StartRealTimeReads();
+            if (device.Enable && !device.Connected)
+            {
+                ConnectDevice(device.IdDevice, false);
+                if (device.Connected) device.StartRealTimeReads();
+            }
             if (device.Connected) UpdateDeviceLastCommunication(device.IdDevice);
         }
 

@@ -292,7 +292,7 @@ namespace AccessTrackControlManager
             {
                 //add log to employeeMovimentsTable
                 objEmp.EmpMoviments = new AccessLogic.AccessEntities.EmployeeMoviments(this._acTrack.ClientId, "2f890c23-f934-4b95-ad6d-8a7cbda52b22", movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate, Oids.oidMovimentsTypeAccessGranted, idDevice, string.Empty, false,
-                                                                                        Moviments.GetMovInfoString(Moviments.MovInfoString.NotIdentified), accessDoor, accessDoor.DoorMovimentType, doorID, false, true, true, eventType, workCode);
+                                                                                        Moviments.GetMovInfoString(Moviments.MovInfoString.NotIdentified), accessDoor, accessDoor.DoorMovimentType, doorID, false, true, eventType, workCode);
                 AccessUtils.AccessUtils.Log.Warn("HasEmployeeAccess : Employee nr " + enrollNumber + " is not identify :" + idDevice + ", idDoor : " + accessDoor.IdDoor);
             }
             else // employee exists

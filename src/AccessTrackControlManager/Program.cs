@@ -56,15 +56,22 @@ namespace AccessTrackControlManager
             {
                 while (true)
                 {
+                    TcpClient accepted;
                     try
                     {
-                        using (TcpClient client = listener.AcceptTcpClient())
+                        accepted = listener.AcceptTcpClient();
+                    }
+                    catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
+                    {
+                        return; // the listener was stopped
+                    }
+                    try
+                    {
+                        using (TcpClient client = accepted)
                         using (StreamReader reader = new StreamReader(client.GetStream()))
                         using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true })
                             writer.WriteLine(Answer(manager, reader.ReadLine() ?? ""));
                     }
-                    catch (ObjectDisposedException) { return; }
-                    catch (SocketException) when (!listener.Server.IsBound) { return; }
                     catch (Exception ex) { AccessUtils.AccessUtils.Log.Error("TCP request", ex); }
                 }
             }) { IsBackground = true }.Start();

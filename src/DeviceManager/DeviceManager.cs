@@ -275,7 +275,7 @@ namespace AccessTrackControlManager
 
                 AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + (int)e.DoorType);
                 AccessUtils.AccessUtils.Log.Debug("aDoor:  " + aDoor.RelayNumber);
-                ProcessNewMoviment(0, visitorNumber, e.IdDevice,e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, aCardRequisition, ((DeviceConnection)_acTrack.Devs.AllDevices[e.IdDevice]).DigitalInput, e.CommonIdDevice, 1, -1, -1, "-1");
+                ProcessNewMoviment(0, visitorNumber, e.IdDevice,e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, aCardRequisition, ((DeviceConnection)_acTrack.Devs.AllDevices[e.IdDevice]).DigitalInput, e.CommonIdDevice, (int)e.DoorType, -1, -1, "-1");
             }
             else
             {

@@ -34,6 +34,7 @@ namespace AccessTrackControlManager
 
         public void ReconnectDevices()
         {
+            _acTrack.Devs.CleanPushServer();
             _deviceManager.DisconnectAllDevices();
             _deviceManager = new DeviceManager(_acTrack);
         }

@@ -32,7 +32,7 @@ namespace AccessLogic.AccessDevices
         private static readonly Dictionary<DeviceConnection.DevicesType, DeviceType> TypeOfConnection = new Dictionary<DeviceConnection.DevicesType, DeviceType>
         {
             { DeviceConnection.DevicesType.Multiscan, DeviceType.Biometrico }, { DeviceConnection.DevicesType.MultiscanGefran, DeviceType.Biometrico },
-            { DeviceConnection.DevicesType.Unknown1, DeviceType.ControlCardKimaldi }, { DeviceConnection.DevicesType.Kimaldi32Combined, DeviceType.KimaldiKeyboard },
+            { DeviceConnection.DevicesType.ControlCardKimaldi, DeviceType.ControlCardKimaldi }, { DeviceConnection.DevicesType.KimaldiKeyboard, DeviceType.KimaldiKeyboard },
             { DeviceConnection.DevicesType.Kimaldi8Op8Ip, DeviceType.SensorMag }, { DeviceConnection.DevicesType.Kimaldi8Op16Ip, DeviceType.SensorMag },
             { DeviceConnection.DevicesType.Kimaldi24Combined, DeviceType.SensorMag }, { DeviceConnection.DevicesType.Kimaldi64Combined, DeviceType.SensorMag },
             { DeviceConnection.DevicesType.VirdiAC25Inox, DeviceType.SensorMag }, { DeviceConnection.DevicesType.Virdi208, DeviceType.SensorMag },
@@ -54,7 +54,7 @@ namespace AccessLogic.AccessDevices
 
         public DataTable DtDevices => Db.GetDataTable(_clientId, "SELECT * FROM devices");
 
-        /// <summary>One terminal per device row (idDevices -> DeviceConnection); ADMS, Suprema and Virdi terminals share one server per port.</summary>
+        /// <summary>One terminal per device row (idDevices -> DeviceConnection); ADMS and Suprema terminals share one server per port, each Virdi terminal has its own.</summary>
         public Hashtable AllDevices
         {
             get
@@ -79,7 +79,7 @@ namespace AccessLogic.AccessDevices
                     else if (type.ToString().StartsWith("Suprema"))
                         device._supremaServer = (SupremaServer.SupremaServerService)Server(servers, "suprema", device.Port, () => new SupremaServer.SupremaServerService());
                     else if (type == DeviceType.Virdi)
-                        device._virdiServer = (VirdiServer.VirdiServerService)Server(servers, "virdi", device.Port, () => new VirdiServer.VirdiServerService());
+                        device._virdiServer = new VirdiServer.VirdiServerService();
                     devices[device.IdDevice] = device;
                 }
                 return _allDevices = devices;
@@ -221,9 +221,16 @@ namespace AccessLogic.AccessDevices
 
         public void DeleteAllUsersInDevice(string idDevice) => Db.ExecuteNonQuery(_clientId, "DELETE FROM usersDevices WHERE idDevices = @p0", idDevice);
 
-        /// <summary>Drops the commands already delivered to the ADMS terminals through the push server.</summary>
-        public void CleanPushServer() =>
+        /// <summary>
+        /// Drops the commands already delivered to the ADMS terminals through the push server, stops the push servers and lets the
+        /// terminals go: the next AllDevices builds them and their servers again from the devices table.
+        /// </summary>
+        public void CleanPushServer()
+        {
             Db.ExecuteNonQuery(_clientId, "DELETE FROM commandsDevices WHERE done AND idDevices IN (SELECT idDevices FROM devices WHERE isAdms)");
+            foreach (DeviceConnection device in _allDevices?.Values ?? new ArrayList()) device._pushServer?.stopService();
+            _allDevices = null;
+        }
 
         public void UpdatePushServerLicence(int numberUsers, int numberUsersCloud)
         {

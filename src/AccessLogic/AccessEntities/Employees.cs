@@ -107,7 +107,8 @@ namespace AccessLogic.AccessEntities
 
         /// <summary>
         /// Decides whether the employee may pass: known and enabled, not on a holiday, vacation or absence day that the
-        /// parameters forbid, and inside the time zone for that device when schedules are checked. Records the movement.
+        /// parameters forbid, inside the time zone for that device when schedules are checked, and not into a full parking lot or out
+        /// of an empty one (updateLotParkCount false). Records the movement with the device's time and access flags.
         /// </summary>
         public bool HasEmployeeAccess(int enrollNumber, string idDevice, DateTime movimentDate, int verifyMethod, Doors accessDoor, bool allowAccessOnHolidays,
             bool allowAccessOnVacations, bool allowAccessOnAbsences, bool accessDoneByDoor, int toleranceEntry, int toleranceOut, bool mustCheckAccessSchedules,
@@ -124,10 +125,14 @@ namespace AccessLogic.AccessEntities
             else if (mustCheckAccessSchedules && !new AccessTimeZone(_clientId).IsInTimeZone(
                 new Schedules(_clientId).GetTimeZonesEmployeesSchedulesFromEmployeeAndDeviceAndDate(IdEmployees, movimentDate, idDevice), movimentDate, holiday, toleranceEntry, toleranceOut))
                 reason = Moviments.GetMovInfoString(Moviments.MovInfoString.NotScheduleOfDevice);
+            else if (!updateLotParkCount) reason = denied + (accessDoor.DoorMovimentType == Oids.oidDoorMovimentTypeExit ? " (parque vazio)" : " (parque cheio)");
 
+            DataTable device = Db.GetDataTable(_clientId, "SELECT isTimeDevice, isAccessDevice FROM devices WHERE idDevices = @p0", idDevice);
+            bool isTimeDevice = device.Rows.Count > 0 && (bool)device.Rows[0]["isTimeDevice"];
+            bool isAccessDevice = device.Rows.Count == 0 || (bool)device.Rows[0]["isAccessDevice"];
             EmpMoviments = new EmployeeMoviments(_clientId, IdEmployees, movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate,
                 reason == null ? Oids.oidMovimentsTypeAccessGranted : Oids.oidMovimentsTypeAccessDenied, idDevice, string.Empty, false,
-                reason ?? Moviments.GetMovInfoString(Moviments.MovInfoString.AccessGranted), accessDoor, accessDoor.DoorMovimentType, doorID, false, true, updateLotParkCount, eventType, workCode);
+                reason ?? Moviments.GetMovInfoString(Moviments.MovInfoString.AccessGranted), accessDoor, accessDoor.DoorMovimentType, doorID, isTimeDevice, isAccessDevice, updateLotParkCount, eventType, workCode);
             EmpMoviments.AddMovimentsLogs(IdEmployees, movimentDate, movimentDate.Day, movimentDate.Month, movimentDate.Year, verifyMethod, idDevice, accessDoor.IdDoor, accessDoor.DoorMovimentType);
             EmpMoviments.AddMoveDB();
             return reason == null;

@@ -68,6 +68,13 @@ namespace AccessLogic.AccessEntities
             _values = new object[] { idEmployee, date, movimentType, idDevice, text, movInfo, door.IdDoor, doorMovimentType, doorID, isTimeDevice, isAccessDevice, accessControl, eventType, workCode };
         }
 
+        public EmployeeMoviments(string clientId, string idEmployee, int day, int month, int year, DateTime date, string movimentType, string idDevice, string text,
+            bool flag, string movInfo, Doors door, string doorMovimentType, int doorID, bool isTimeDevice, bool isAccessDevice, int eventType, string workCode)
+            : this(clientId, idEmployee, day, month, year, date, movimentType, idDevice, text, flag, movInfo, door, doorMovimentType, doorID, isTimeDevice, isAccessDevice,
+                true, eventType, workCode)
+        {
+        }
+
         public string MovimentType { get; }
 
         public void AddMoveDB()

@@ -127,7 +127,7 @@ namespace AccessLogic.AccessEntities
                 reason = Moviments.GetMovInfoString(Moviments.MovInfoString.NotScheduleOfDevice);
             else if (!updateLotParkCount) reason = denied + (accessDoor.DoorMovimentType == Oids.oidDoorMovimentTypeExit ? " (parque vazio)" : " (parque cheio)");
 
-            DataTable device = Db.GetDataTable(_clientId, "SELECT isTimeDevice, isAccessDevice FROM devices WHERE idDevices = @p0", idDevice);
+            DataTable device = new Devices(_clientId).GetDevicesById(idDevice);
             bool isTimeDevice = device.Rows.Count > 0 && (bool)device.Rows[0]["isTimeDevice"];
             bool isAccessDevice = device.Rows.Count == 0 || (bool)device.Rows[0]["isAccessDevice"];
             EmpMoviments = new EmployeeMoviments(_clientId, IdEmployees, movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate,

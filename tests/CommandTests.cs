@@ -18,11 +18,13 @@ namespace AccessTrack.Tests
             string device = AddDevice("SupremaXpass");
             AddEmployee(5, "1234");
             AddEmployee(6);
+            AddVisitor(20);
             Start();
             DeviceConnection terminal = Terminal(device);
             terminal.SetUser(6, "x", "", "", 14, true, 0, "", null, null, null);
             terminal.IdentifyUser(6, 1);
             AddCommand(device, Oids.oidCommandsSendUser, "5|false|false|false|false|true|0|0|false");
+            AddCommand(device, Oids.oidCommandsSendUser, "20|false|false|false|false|true|99|0|true");
             AddCommand(device, Oids.oidCommandsDeleteAdministrators, "");
             AddCommand(device, Oids.oidCommandsDeleteUsers, "6");
             AddCommand(device, Oids.oidCommandsDeleteMovements, "");
@@ -36,6 +38,7 @@ namespace AccessTrack.Tests
             Assert.Equal("1234", user["password"]);
             Assert.True((bool)user["enabled"]);
             Assert.Equal(1, Count("usersDevices", "idDevices = @p0 AND number = 5", device));
+            Assert.False((bool)terminal.GetUsers(20).Rows[0]["enabled"]);
             Assert.Empty(terminal.GetUsers(6).Rows);
             Assert.Empty(terminal.Logs);
             Assert.NotNull(terminal.ClockSetAt);

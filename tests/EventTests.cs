@@ -46,6 +46,7 @@ namespace AccessTrack.Tests
             terminal.IdentifyUser(-1, 1);
             Assert.Equal(1, Pulses(terminal, 1));
             terminal.IdentifyUser(20, 1);
+            terminal.IdentifyUser(20, 1); // within three seconds of the last visitor: ignored
             Assert.Equal(2, Pulses(terminal, 1));
             Assert.Equal("Acesso permitido,Fora do horário de acesso", MovInfos("employeeMoviments"));
             Assert.Equal("Acesso permitido", MovInfos("visitorMoviments"));
@@ -57,11 +58,13 @@ namespace AccessTrack.Tests
         {
             string panel = AddDevice("_DEV_C3", true, Oids.oidDevicesTypeZKC3, ", processMoviments", false);
             Employee(5);
+            Sql("INSERT INTO devicesInbioConfigurations (idDevices, doorNumber, isTimeDoor, isAccessDoor) VALUES (@p0, 1, 1, 0)", panel);
             Start();
 
             Terminal(panel).IdentifyUser(5, 1, doorId: "1");
 
             Assert.Equal("Acesso normal", MovInfos("employeeMoviments"));
+            Assert.Equal(1, Count("employeeMoviments", "isTimeDevice AND NOT isAccessDevice"));
             Assert.Equal(1, Count("movimentsLogs"));
             Assert.Equal(0, Pulses(Terminal(panel), 1));
         }
@@ -91,8 +94,11 @@ namespace AccessTrack.Tests
         {
             string access = AddDevice("SupremaXpass", true, null, ", serialNumber", "SN1");
             string time = AddDevice("SupremaXpass", true, null, ", serialNumber, isTimeDevice, isAccessDevice", "SN2", true, false);
+            AddDevice("SupremaXpass", true, null, ", serialNumber, isTimeDevice", "SN3", true);
             Employee(5);
+            AddEmployee(6);
             Visitor(20);
+            AddVisitor(21);
             Sql("INSERT INTO parameters VALUES ('timeBetweenMovs', '60')");
             Sql("UPDATE devices SET port = (SELECT port FROM devices WHERE idDevices = @p0)", access);
             Start();
@@ -112,6 +118,13 @@ namespace AccessTrack.Tests
             Assert.Equal(1, Count("employeeMoviments", "movimentType = @p0", Oids.oidMovimentsTypeAccessGranted));
             server.Log("", "SN1", 20, DateTime.Now, 5, 1);
             Assert.Equal(1, Count("visitorMoviments", "movimentType = @p0", Oids.oidMovimentsTypeAccessGranted));
+
+            // cards outside any time zone block: denied, and so recorded
+            server.Log("", "SN1", 21, DateTime.Now, 5, 109);
+            server.Log("", "SN3", 6, DateTime.Now, 5, 109);
+            Assert.Equal(1, Pulses(Terminal(access), 0));
+            Assert.Equal(1, Count("visitorMoviments", "movimentType = @p0", Oids.oidMovimentsTypeAccessDenied));
+            Assert.Equal(1, Count("employeeMoviments", "movimentType = @p0 AND movInfo = 'Acesso Negado'", Oids.oidMovimentsTypeAccessDenied));
         }
 
         [Fact]
@@ -186,6 +199,8 @@ namespace AccessTrack.Tests
             Sql("INSERT INTO parkingLotSensors VALUES (@p0, 1, @p1, 1), (@p0, 2, @p1, 2)", reader, lot);
             Employee(5, "C5");
             Sql("UPDATE employees SET groupCode = '02' WHERE idEmployees = @p0", Employee(6, "C6"));
+            string gate = AddDevice("ZkTecoC3BioAccessPanel", true, null, ", idParkingLots", lot);
+            Visitor(20);
             Start();
             DeviceConnection controller = Terminal(reader);
 
@@ -204,6 +219,8 @@ namespace AccessTrack.Tests
             Assert.Equal(1, Pulses(controller, 1));
             Assert.Equal(1, Scalar("SELECT actualOcupation FROM parkingLots"));
             Assert.Equal("Acesso negado (parque cheio),Acesso permitido", MovInfos("employeeMoviments"));
+            Terminal(gate).IdentifyUser(20, 1);
+            Assert.Equal(0, Pulses(Terminal(gate), 1));
         }
 
         [Fact]

@@ -23,6 +23,7 @@ namespace AccessTrack.Tests
         public void DeleteUsersFromDevicesDeletesAndReactivatesTheQueuedNumbers()
         {
             string device = AddDevice("ZkTecoC3BioAccessPanel");
+            string away = AddDevice("ZkTecoC3BioAccessPanel", false);
             AddEmployee(6);
             Sql("INSERT INTO employeesToDelete VALUES (5); INSERT INTO employeesToReactivate VALUES (6)");
             Start();
@@ -31,6 +32,9 @@ namespace AccessTrack.Tests
             Manager.DeleteUsersFromDevices();
 
             Assert.Equal(new[] { 6 }, Terminal(device).GetUsers(0).Rows.Cast<DataRow>().Select(r => (int)r["dwEnrollNumber"]));
+            Assert.Equal(2, Count("employeesToDelete") + Count("employeesToReactivate")); // kept for the terminal that is away
+            Terminal(away).Enable = false;
+            Manager.DeleteUsersFromDevices();
             Assert.Equal(0, Count("employeesToDelete") + Count("employeesToReactivate"));
         }
 
@@ -254,6 +258,12 @@ namespace AccessTrack.Tests
             Assert.Equal(new[] { "5 Funcionário 5 55 ", "9 Zé  C9" }, Terminal(device).GetUsers(0).Rows.Cast<DataRow>().OrderBy(r => r["dwEnrollNumber"])
                 .Select(r => r["dwEnrollNumber"] + " " + r["name"] + " " + r["password"] + " " + r["card"]));
             Assert.Equal(2, Count("usersDevices"));
+
+            Sql("INSERT INTO usersDevices SELECT idDevices, NULL, NULL, 10, doorsInBio, privilege, hasPassword, hasCard, hasFingerPrint, hasFace, hasPalm, enabled " +
+                "FROM usersDevices WHERE number = 5"); // a user the database no longer has
+            AddCommand(device, Oids.oidCommandsDeleteAndSyncUsers, "");
+            Manager.CheckCommands();
+            Assert.Equal(0, Count("commandsDevices", "success = 1"));
         }
 
         [Fact]
@@ -267,8 +277,10 @@ namespace AccessTrack.Tests
             DeviceConnection terminal = Terminal(device);
 
             terminal.IdentifyUser(20, 1);
+            Thread.Sleep(3100); // a visitor movement within three seconds of the last one is ignored
             terminal.IdentifyUser(20, 1);
             Assert.True(Manager.ResetAntiPassBack());
+            Thread.Sleep(3100);
             terminal.IdentifyUser(20, 1);
 
             Assert.Equal(2, terminal.RelayPulses[1]);

@@ -86,6 +86,7 @@ namespace AccessTrack.Tests
             Assert.True(Visitor(20, Monday.AddHours(10), "C20", true) < 0);
             Assert.Equal("Entrada duplicada", LastMovInfo("visitorMoviments"));
             Assert.True(Visitor(20, Monday.AddHours(11), "C20") >= 0);
+            Assert.True(Visitor(20, Monday.AddHours(12), "C99") < 0);
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace AccessLogic
             Doors door = Doors.GetDoor(clientId, idDevice, Oids.oidDoorMovimentTypeEntry);
             bool granted = owner.Rows[0]["employee"] != DBNull.Value
                 ? HasEmployeeAccess(new Employees(clientId), (int)owner.Rows[0]["employee"], idDevice, now, door, param)
-                : new Visitors(clientId).HasVisitorAccess((int)owner.Rows[0]["visitor"], idDevice, now, 0, door, param.AllowAccessOnHolidays, true, false, param.ToleranceEntry,
+                : owner.Rows[0]["visitor"] != DBNull.Value && new Visitors(clientId).HasVisitorAccess((int)owner.Rows[0]["visitor"], idDevice, now, 0, door, param.AllowAccessOnHolidays, true, false, param.ToleranceEntry,
                     param.ToleranceOut, true, "", param.IsAntiPassback, -1, false, Oids.oidDevicesTypeLPR, false) >= 0;
             if (!granted) return;
             foreach (DataRow gate in gates.GetGatesDetailsByDevice(idDevice).Rows) gates.UpdateGatesLastOpen(gate["idGates"].ToString(), now);

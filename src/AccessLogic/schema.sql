@@ -19,7 +19,7 @@ CREATE TABLE commandsDevices (idCommandsDevices text PRIMARY KEY DEFAULT gen_ran
 CREATE TABLE doors (idDoors text PRIMARY KEY DEFAULT gen_random_uuid()::text, idDevices text NOT NULL, doorType int NOT NULL, name text NOT NULL DEFAULT '',
   doorTypeName text NOT NULL DEFAULT '', relayNumber int NOT NULL DEFAULT 1, relayDenyNumber int NOT NULL DEFAULT 0, doorMovimentType text NOT NULL, idDevicesRelay text);
 CREATE TABLE devicesSchedules (idDevices text NOT NULL, dayOfWeek int NOT NULL, startHour time NOT NULL, stopHour time NOT NULL);
-CREATE TABLE devicesInbioConfigurations (idDevices text NOT NULL, doorNumber int NOT NULL, isTimeDoor int NOT NULL DEFAULT 0, doorName text);
+CREATE TABLE devicesInbioConfigurations (idDevices text NOT NULL, doorNumber int NOT NULL, isTimeDoor int NOT NULL DEFAULT 0, isAccessDoor int NOT NULL DEFAULT 1, doorName text);
 CREATE TABLE devicesOpenTimeZones (idDevices text NOT NULL, idTimeZones text NOT NULL, relay int NOT NULL);
 CREATE TABLE usersDevices (idDevices text NOT NULL, idEmployees text, idVisitors text, number int NOT NULL, doorsInBio int, privilege int, hasPassword int, hasCard int,
   hasFingerPrint int, hasFace int, hasPalm int, enabled int);

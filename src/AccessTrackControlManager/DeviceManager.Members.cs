@@ -174,7 +174,7 @@ namespace AccessTrackControlManager
             DataRow row = visitor.Rows[0];
             string idVisitor = row["idVisitors"].ToString();
             return SendPerson(device, null, idVisitor, enrollNumber, row["name"].ToString(), row["password"].ToString(),
-                hasCard ? _acTrack.Visitors.VisitorAlreadyHasCard(idVisitor) : "", privilege, isEnabled && (bool)row["enabled"] && (bool)row["allowAccess"], doorsInBio,
+                hasCard ? _acTrack.Visitors.VisitorAlreadyHasCard(idVisitor) : "", privilege, isEnabled && !userExpired && (bool)row["enabled"] && (bool)row["allowAccess"], doorsInBio,
                 useTimeZone ? idTimeZones : "", hasFingerPrint, hasFace);
         }
 
@@ -218,7 +218,9 @@ namespace AccessTrackControlManager
             if (device == null) return false;
             if (proccessEmployeeData)
             {
-                foreach (DataRow user in device.GetUsers(0).Rows)
+                DataTable deviceUsers = device.GetUsers(0);
+                if (deviceUsers == null) return false;
+                foreach (DataRow user in deviceUsers.Rows)
                 {
                     int number = (int)user["dwEnrollNumber"];
                     if (_acTrack.Visitors.IsVisitor(number) || _acTrack.Employees.GetIdEmployee(number, true) != "-1") continue;
@@ -241,17 +243,18 @@ namespace AccessTrackControlManager
             }
 
             if (!device.ClearUsers()) return false;
+            bool allSent = true;
             foreach (DataRow user in _acTrack.Devs.GetUsersInDevice(idDevice).Rows)
             {
                 bool Has(string column) => Convert.ToInt32(user[column]) == 1;
                 int number = (int)user["number"], doors = Convert.ToInt32(user["doorsInBio"]), privilege = Convert.ToInt32(user["privilege"]);
                 if (user["idVisitors"] != DBNull.Value)
-                    SetVisitorDevice(idDevice, number, Has("hasCard"), Has("hasFingerPrint"), Has("hasFace"), Has("hasPalm"), Has("enabled"), doors, privilege, false, false, "");
+                    allSent &= SetVisitorDevice(idDevice, number, Has("hasCard"), Has("hasFingerPrint"), Has("hasFace"), Has("hasPalm"), Has("enabled"), doors, privilege, false, false, "");
                 else
-                    SetUserDevice(idDevice, number, Has("hasCard"), Has("hasFingerPrint"), Has("hasFace"), Has("hasPalm"), Has("enabled"), doors, privilege, false,
+                    allSent &= SetUserDevice(idDevice, number, Has("hasCard"), Has("hasFingerPrint"), Has("hasFace"), Has("hasPalm"), Has("enabled"), doors, privilege, false,
                         true, true, true, true, true, true, true);
             }
-            return SendInbioInformation(idDevice);
+            return SendInbioInformation(idDevice) && allSent;
         }
 
         public bool DeleteAdmin(string idDevice, out string customMessage)

@@ -27,6 +27,7 @@ namespace AccessTrackControlManager
             if (System.DateTime.Now < _lastBioMaxLastVisitorProcess.AddSeconds(3))
             {
                 AccessUtils.AccessUtils.Log.Debug("Ignore moviment");
+                return;
             }
             _lastBioMaxLastVisitorProcess = System.DateTime.Now;
             AccessUtils.AccessUtils.Log.Debug("RegisterProcessedVisitorMoviment");
@@ -47,9 +48,9 @@ namespace AccessTrackControlManager
                 ParkingLots objPLot = this._acTrack.ParkingLots;
                 objPLot.LoadParkingLotsDataByDevice(idDevice);
 
-                if (objPLot.ActualOcupation > objPLot.MaxCapacity)
+                if (objPLot.ActualOcupation >= objPLot.MaxCapacity)
                 {
-                    AccessUtils.AccessUtils.Log.Debug("Parking Lot actual ocupation " + objPLot.ActualOcupation + " > " + objPLot.MaxCapacity);
+                    AccessUtils.AccessUtils.Log.Debug("Parking Lot actual ocupation " + objPLot.ActualOcupation + " >= " + objPLot.MaxCapacity);
                     hasAccess = false;
                 }
             }
@@ -312,7 +313,7 @@ namespace AccessTrackControlManager
                                 if (doorID == Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["doorNumber"]))
                                 {
                                     int imtAccess = Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["isTimeDoor"]);
-                                    int isAccess = Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["isTimeDoor"]);
+                                    int isAccess = Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["isAccessDoor"]);
                                     if (imtAccess == 0)
                                     {
                                         isTimeDevice = false;
@@ -462,7 +463,7 @@ namespace AccessTrackControlManager
             {
                 if (objDevice.IsAdms)
                 {
-                    if (objDevice._pushServer != null && !admsEvent.ContainsKey(objDevice.Port))
+                    if (objDevice._pushServer != null && admsEvent.ContainsKey(objDevice.Port))
                     {
                         objDevice._pushServer.stopService();
                         admsEvent.Remove(objDevice.Port);

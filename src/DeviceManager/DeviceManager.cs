@@ -371,9 +371,9 @@ namespace AccessTrackControlManager
                     _acTrack.ParkingLots.UpdateActualOcupation();
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                AccessUtils.AccessUtils.Log.Fatal("Error on digital input!!");
+                AccessUtils.AccessUtils.Log.Fatal("Error on digital input!!", ex);
             }
         }
 
@@ -519,7 +519,7 @@ namespace AccessTrackControlManager
 
                     char[] compare = new char[11];
 
-                    for (int i = 0; i < str.Length - 11; i++)
+                    for (int i = 0; i <= str.Length - 11; i++)
                     {
                         for (int j = 0; j < 11; j++)
                         {
@@ -547,8 +547,9 @@ namespace AccessTrackControlManager
                 rspstream.Close();
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                AccessUtils.AccessUtils.Log.Error("Error on relay " + doorNamber + " of " + ip + ": ", ex);
                 return false;
             }
         }

@@ -55,7 +55,7 @@ namespace KimaldiKeyboardManager
                 if (e.Key == "#" || e.Key == "E")
                 {
                     complete = _typed.Length > 0;
-                    Code = _typed;
+                    if (complete) Code = _typed;
                     _typed = "";
                 }
                 else if (e.Key == "C" || e.Key == "*")

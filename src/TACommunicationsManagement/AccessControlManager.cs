@@ -35,6 +35,7 @@ namespace AccessTrackControlManager
         public void ReconnectDevices()
         {
             _acTrack.Devs.CleanPushServer();
+            _deviceManager.UnregisterEvents();
             _deviceManager.DisconnectAllDevices();
             _deviceManager = new DeviceManager(_acTrack);
         }
@@ -60,7 +61,7 @@ namespace AccessTrackControlManager
                     int number = Convert.ToInt32(dtUserToDelete.Rows[i]["number"]);
                     AccessUtils.AccessUtils.Log.Debug("Delete user from device: " + number);
 
-                    _acTrack.Employees.DeleteEmployeesToDelete(number.ToString());
+                    bool keepPending = false;
 
                     foreach (string deviceId in _deviceManager.DeviceList.Keys)
                     {
@@ -68,9 +69,12 @@ namespace AccessTrackControlManager
                         if (conn.Enable)
                         {
                             bool ok = _deviceManager.DeleteUsers(deviceId, Convert.ToInt32(number), out customMessage);
+                            keepPending |= !ok && !conn.Connected;
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of delete number {0} From device {1}: {2}", number, conn.Name, ok));
                         }
                     }
+
+                    if (!keepPending) _acTrack.Employees.DeleteEmployeesToDelete(number.ToString());
                 }
 
                 DataTable dtUserToReactivate = _acTrack.Employees.GetEmployeesToReactivate();
@@ -80,7 +84,7 @@ namespace AccessTrackControlManager
                     int number = Convert.ToInt32(dtUserToReactivate.Rows[i]["number"]);
                     AccessUtils.AccessUtils.Log.Debug("Reactivate user in device: " + number);
 
-                    _acTrack.Employees.DeleteEmployeesToReactivate(number.ToString());
+                    bool keepPending = false;
 
                     foreach (string deviceId in _deviceManager.DeviceList.Keys)
                     {
@@ -96,6 +100,7 @@ namespace AccessTrackControlManager
                             }
 
                             bool ok = _deviceManager.SetUserDevice(deviceId, Convert.ToInt32(number), true, true, true, false, true, 0, 15, false, true, true, true, true, true, true, true);
+                            keepPending |= !ok && !conn.Connected;
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of reactivate number {0} From device {1}: {2}", number, conn.Name, ok));
                         }
                     }
@@ -104,6 +109,8 @@ namespace AccessTrackControlManager
                     {
                         _deviceManager.SendInbioInformation(deviceId);
                     }
+
+                    if (!keepPending) _acTrack.Employees.DeleteEmployeesToReactivate(number.ToString());
                 }
 
                 ProcessUsers();

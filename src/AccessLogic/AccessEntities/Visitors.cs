@@ -114,8 +114,8 @@ namespace AccessLogic.AccessEntities
         /// <summary>True when the visitor has no card requisition out, or one (of that card) valid at the date.</summary>
         private bool HasValidCardRequisition(string cardNumber, DateTime date)
         {
-            DataRow counts = Db.GetDataTable(_clientId, "SELECT count(*) AS total, count(*) FILTER (WHERE @p2 BETWEEN requisitionDate AND expireDate) AS valid " +
-                "FROM visitorCardRequisition WHERE idVisitors = @p0 AND NOT returned AND (@p1 = '' OR cardNumber = @p1)", IdVisitors, cardNumber, date).Rows[0];
+            DataRow counts = Db.GetDataTable(_clientId, "SELECT count(*) AS total, count(*) FILTER (WHERE (@p1 = '' OR cardNumber = @p1) AND @p2 BETWEEN requisitionDate AND expireDate) AS valid " +
+                "FROM visitorCardRequisition WHERE idVisitors = @p0 AND NOT returned", IdVisitors, cardNumber, date).Rows[0];
             return (long)counts["total"] == 0 || (long)counts["valid"] > 0;
         }
     }

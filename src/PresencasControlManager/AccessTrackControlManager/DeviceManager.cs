@@ -410,18 +410,19 @@ namespace AccessTrackControlManager
 
                     else if (lockStatus == true && onlyUnlock == false)
                     {
-                        doPost(relay, deviceConnection.Ip, deviceConnection.Port.ToString(), deviceConnection.CommunicationLogin, deviceConnection.CommunicationPassword, false);
+                        return doPost(relay, deviceConnection.Ip, deviceConnection.Port.ToString(), deviceConnection.CommunicationLogin, deviceConnection.CommunicationPassword, false);
                     }
 
                     else if (lockStatus == false && onlyUnlock == true)
                     {
-                        doPost(relay, deviceConnection.Ip, deviceConnection.Port.ToString(), deviceConnection.CommunicationLogin, deviceConnection.CommunicationPassword, false);
+                        return doPost(relay, deviceConnection.Ip, deviceConnection.Port.ToString(), deviceConnection.CommunicationLogin, deviceConnection.CommunicationPassword, false);
                     }
 
                     else if (lockStatus == false && onlyUnlock == false)
                     {
                         //do nothing
                     }
+                    return true;
                 }
             }
             catch (Exception ex)
@@ -452,7 +453,7 @@ namespace AccessTrackControlManager
 
                 char[] chkstatus = new char[11];
 
-                for (int i = 0; i < val.Length - 11; i++)
+                for (int i = 0; i <= val.Length - 11; i++)
                 {
                     for (int j = 0; j < 11; j++)
                     {

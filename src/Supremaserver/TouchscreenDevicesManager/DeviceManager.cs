@@ -172,7 +172,6 @@ namespace AccessTrackControlManager
 
                             if ((e.VerifyMethod == 109 || e.VerifyMethod == 111) || e.VerifyMethod == 120)
                             {
-                                HasAccess = true;
                                 status = "Acesso Negado";
                                 movType = Oids.oidMovimentsTypeAccessDenied;
 
@@ -206,6 +205,7 @@ namespace AccessTrackControlManager
                                                 {
                                                     AccessUtils.AccessUtils.Log.Debug("Device wrong, employee has schedule, open door");
                                                     GrantAccessDevice(idDevice, 0);
+                                                    HasAccess = true;
                                                     status = "Acesso Permitido";
                                                     movType = Oids.oidMovimentsTypeAccessGranted;
                                                 }
@@ -259,8 +259,10 @@ namespace AccessTrackControlManager
                     DataTable tableVisitors = _acTrack.Visitors.GetVisitorFromNumber(e.EnrollNumber, false);
                     if (tableVisitors != null && tableVisitors.Rows.Count > 0)
                     {
+                        string movType = Oids.oidMovimentsTypeAccessGranted;
                         if ((e.VerifyMethod == 109 || e.VerifyMethod == 111) || e.VerifyMethod == 120)
                         {
+                            movType = Oids.oidMovimentsTypeAccessDenied;
                             AccessUtils.AccessUtils.Log.Debug("Denied access: Check if device is right.");
                             DataTable tableTimeZoneVisitor = _acTrack.Schedules.GetTimeZonesVisitorsSchedulesDate(tableVisitors.Rows[0]["idVisitors"].ToString(), idDevice, DateTime.Now);
 
@@ -291,6 +293,7 @@ namespace AccessTrackControlManager
                                             {
                                                 AccessUtils.AccessUtils.Log.Debug("Device wrong, visitor has schedule, open door");
                                                 GrantAccessDevice(idDevice, 0);
+                                                movType = Oids.oidMovimentsTypeAccessGranted;
                                             }
                                             else
                                             {
@@ -303,7 +306,7 @@ namespace AccessTrackControlManager
                         }
 
                         AccessLogic.AccessEntities.VisitorMoviments visit_mov = new AccessLogic.AccessEntities.VisitorMoviments(_acTrack.ClientId, tableVisitors.Rows[0]["idVisitors"].ToString(), e.MovementDate.Day, e.MovementDate.Month
-                            , e.MovementDate.Year, e.MovementDate, Oids.oidMovimentsTypeAccessGranted, idDevice, "", false, "", adoor, Oids.oidMovimentsDirectionEntry, "", -1);
+                            , e.MovementDate.Year, e.MovementDate, movType, idDevice, "", false, "", adoor, Oids.oidMovimentsDirectionEntry, "", -1);
                         visit_mov.AddMovimentsVisitorLogs(tableVisitors.Rows[0]["idVisitors"].ToString(), e.MovementDate, e.MovementDate.Day, e.MovementDate.Month,
                                     e.MovementDate.Year, 0, idDevice, Oids.oidDoors, Oids.oidDoorMovimentTypeEntry, "");
                         visit_mov.AddMoveDB(false, "");

@@ -24,8 +24,8 @@ namespace DeviceConnections
             SupremaFingerCardController, SupremaSecuredoorBnt20, SupremaSecuredoorBnt200, SupremaSlave, SupremaSync, SupremaXpass,
             UHFIndusthinoAR88L, USB100LPR, USB100PeopleCounter, Virdi208, VirdiAC25Inox, VirdiServerBiometric, ZKInbioEntryAccess,
             ZkTecoC3BioAccessPanel, _DEV_C3, _DEV_INBIO160_INBIO260,
-            // the Kimaldi readers under the names UnregisterEvents gives them
-            Unknown1 = ControlCardKimaldi, Kimaldi32Combined = KimaldiKeyboard
+            // the Kimaldi keyboard reader under the name UnregisterEvents gives it
+            Kimaldi32Combined = KimaldiKeyboard
         }
 
         public enum TimeTrackDevicesType { None, ColossusPCBOX, K_ID20, K_ID30, LPRACCESS, Virdi }

@@ -138,7 +138,7 @@ namespace AccessTrack.Tests
         public void CheckDevicesAndReconnectDevicesConnectTerminalsThatDropped()
         {
             string device = AddDevice("ZkTecoC3BioAccessPanel");
-            string reader = AddDevice("Unknown1");
+            string reader = AddDevice("ControlCardKimaldi");
             Doors(reader, 1, 2);
             Employee(5, "C5");
             Start();

@@ -486,7 +486,7 @@ namespace AccessTrackControlManager
                             objDevice.onReceiveNewCumulativeListActiveTag -= (object o, ActiveTagCumulativeListReceivedEventArgs e) => { };
                             objDevice.onReceiveUpdatesMembersCumulativeListActiveTag -= (object o, ActiveCumulativeListUpdateRecievedEventArgs e) => { };
                             break;
-                        case DevicesType.Unknown1:
+                        case DevicesType.ControlCardKimaldi:
                             objDevice.OnErrorConnectingDevice -= _device_OnErrorConnectingDevice;
                             objDevice.OnVerifyCardKimaldi -= _device_OnCardVerifyKimaldi;
                             objDevice.OnKimaldiButtonClick -= _device_OnKimaldiButtonClick;

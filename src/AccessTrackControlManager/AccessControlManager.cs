@@ -68,7 +68,7 @@ namespace AccessTrackControlManager
                         DeviceConnection conn = (DeviceConnection)_deviceManager.DeviceList[deviceId];
                         if (conn.Enable)
                         {
-                            bool ok = _deviceManager.DeleteUsers(deviceId, Convert.ToInt32(number), out customMessage);
+                            bool ok = _deviceManager.DeleteUsers(deviceId, number, out customMessage);
                             keepPending |= !ok && !conn.Connected;
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of delete number {0} From device {1}: {2}", number, conn.Name, ok));
                         }
@@ -99,7 +99,7 @@ namespace AccessTrackControlManager
                                 }
                             }
 
-                            bool ok = _deviceManager.SetUserDevice(deviceId, Convert.ToInt32(number), true, true, true, false, true, 0, 15, false, true, true, true, true, true, true, true);
+                            bool ok = _deviceManager.SetUserDevice(deviceId, number, true, true, true, false, true, 0, 15, false, true, true, true, true, true, true, true);
                             keepPending |= !ok && !conn.Connected;
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of reactivate number {0} From device {1}: {2}", number, conn.Name, ok));
                         }
@@ -754,11 +754,11 @@ namespace AccessTrackControlManager
                             {
                                 string[] commandSplit = command.Split('|');
                                 int enrollNumber = Convert.ToInt32(commandSplit[0]);
-                                string commandType = commandSplit[1].ToString();
-                                string inbioCardNumber = commandSplit[2].ToString();
-                                string company = commandSplit[3].ToString();
-                                string cardFormat = commandSplit[4].ToString();
-                                string callerID = commandSplit[5].ToString();
+                                string commandType = commandSplit[1];
+                                string inbioCardNumber = commandSplit[2];
+                                string company = commandSplit[3];
+                                string cardFormat = commandSplit[4];
+                                string callerID = commandSplit[5];
 
                                 if (inbioCardNumber != "")
                                 {
@@ -775,13 +775,13 @@ namespace AccessTrackControlManager
                             else if (idCommandType == Oids.oidCommandsSetMulticard)
                             {
                                 string[] commandSplit = command.Split('|');
-                                string idMulticard = commandSplit[0].ToString();
-                                string structuretype = commandSplit[1].ToString();
-                                string cardTypeZero = commandSplit[2].ToString();
-                                string cardTypeOne = commandSplit[3].ToString();
-                                string cardTypeTwo = commandSplit[4].ToString();
-                                string cardTypeThree = commandSplit[5].ToString();
-                                string cardTypeFour = commandSplit[6].ToString();
+                                string idMulticard = commandSplit[0];
+                                string structuretype = commandSplit[1];
+                                string cardTypeZero = commandSplit[2];
+                                string cardTypeOne = commandSplit[3];
+                                string cardTypeTwo = commandSplit[4];
+                                string cardTypeThree = commandSplit[5];
+                                string cardTypeFour = commandSplit[6];
 
                                 if (_deviceManager.AddInbioMultiCard(deviceID, idMulticard, structuretype, cardTypeZero, cardTypeOne, cardTypeTwo,
                                     cardTypeThree, cardTypeFour, out customMessage))
@@ -813,8 +813,8 @@ namespace AccessTrackControlManager
                             else if (idCommandType == Oids.oidCommandsSetUserSchedule)
                             {
                                 string[] commandSplit = command.Split('|');
-                                string userCode = commandSplit[0].ToString();
-                                string userTimeZone = commandSplit[1].ToString();
+                                string userCode = commandSplit[0];
+                                string userTimeZone = commandSplit[1];
 
                                 success = 1;
                             }
@@ -834,7 +834,7 @@ namespace AccessTrackControlManager
                             else if (idCommandType == Oids.oidCommandsSupremaSetDoor)
                             {
                                 string[] commandSplit = command.Split('|');
-                                string category = commandSplit[0].ToString();
+                                string category = commandSplit[0];
                                 int action = Convert.ToInt32(commandSplit[1]);
                                 int relayNumber = Convert.ToInt32(commandSplit[2]);
                                 int param1 = commandSplit.Length > 3 ? Convert.ToInt32(commandSplit[3]) : 0;
@@ -848,7 +848,7 @@ namespace AccessTrackControlManager
                             else if (idCommandType == Oids.oidCommandsSupremaAuthConfig)
                             {
                                 string[] commandSplit = command.Split('|');
-                                string category = commandSplit[0].ToString();
+                                string category = commandSplit[0];
                                 bool activeCard = Convert.ToBoolean(commandSplit[1]);
                                 bool activeIntelligentFinger = Convert.ToBoolean(commandSplit[2]);
                                 int numFingerTimeout = Convert.ToInt32(commandSplit[3]);
@@ -1131,7 +1131,7 @@ namespace AccessTrackControlManager
                 string cardId = _acTrack.CardRequisition.AddVisitorRFIDcardRequisition(cardData, DateTime.Now, idVisitor, idDeviceType, cardData, 0, DateTime.Now.AddYears(5));
                 if (cardId != "-1")
                 {
-                    _acTrack.CardRequisition.UpdateVisitorRfidCardRequisiton(cardId.ToString(), idVisitor);
+                    _acTrack.CardRequisition.UpdateVisitorRfidCardRequisiton(cardId, idVisitor);
 
                     if (_acTrack.CardRequisition.ChargeVisitorCard(_acTrack.Acounts.Credit, _acTrack.Acounts.Debit, cardId))
                         if (_acTrack.Acounts.CloseCurrentAcount(idVisitor))

@@ -32,7 +32,7 @@ namespace AccessTrackControlManager
 
             if (autenticationType == AutenticationType.EMPLOYEE_VISITOR || autenticationType == AutenticationType.EMPLOYEE)
             {
-                Doors aDoor = (Doors)(((System.Collections.Hashtable)_deviceDoors[e.IdDevice])[(int)e.DoorType]);
+                Doors aDoor = (Doors)(((System.Collections.Hashtable)_deviceDoors[e.IdDevice])[e.DoorType]);
 
                 // SE FOR QUALENO E FOR TICKET
                 if (_acTrack.VerifyQualeno)
@@ -273,9 +273,9 @@ namespace AccessTrackControlManager
                     visitorNumber = aCardRequisition.VisitorNumber;
                 }
 
-                AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + (int)e.DoorType);
+                AccessUtils.AccessUtils.Log.Debug("_device_OnCardVerifyKimaldi: e.IdDevice: " + e.IdDevice + "  e.DoorType: " + e.DoorType);
                 AccessUtils.AccessUtils.Log.Debug("aDoor:  " + aDoor.RelayNumber);
-                ProcessNewMoviment(0, visitorNumber, e.IdDevice,e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, aCardRequisition, ((DeviceConnection)_acTrack.Devs.AllDevices[e.IdDevice]).DigitalInput, e.CommonIdDevice, (int)e.DoorType, -1, -1, "-1");
+                ProcessNewMoviment(0, visitorNumber, e.IdDevice,e.IpAddressDevice, DateTime.Now, Devices.GetDeviceName(_acTrack.Devs.DtDevices, e.IdDevice), 1, aDoor, true, aCardRequisition, ((DeviceConnection)_acTrack.Devs.AllDevices[e.IdDevice]).DigitalInput, e.CommonIdDevice, e.DoorType, -1, -1, "-1");
             }
             else
             {
@@ -413,9 +413,9 @@ namespace AccessTrackControlManager
 
         private void _device_OnPushEvent(object sender, PushEventArgs e)
         {
-            Int32 relayToUnlock = new Int32();
+            Int32 relayToUnlock;
 
-            AccessUtils.AccessUtils.Log.Debug(String.Concat(new Object[] { "_device_OnPushEvent :  IdDevice: ", e.IdDevice, "; IdEmployees:",e.IdEmployees,"; MovementDate:",e.MovementDate,"; SerialNumber:",e.SerialNumber,"; Card: ",e.Cardno, "; ClientId: ",e.ClientId }));
+            AccessUtils.AccessUtils.Log.Debug("_device_OnPushEvent :  IdDevice: " + e.IdDevice + "; IdEmployees:" + e.IdEmployees + "; MovementDate:" + e.MovementDate + "; SerialNumber:" + e.SerialNumber + "; Card: " + e.Cardno + "; ClientId: " + e.ClientId);
 
 
             string idEmployee = e.IdEmployees;

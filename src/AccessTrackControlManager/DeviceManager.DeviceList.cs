@@ -423,8 +423,7 @@ namespace AccessTrackControlManager
 
                             if (dtLines != null && dtLines.Rows.Count > 0)
                             {
-                                TimerCallback tcb = _device_OnInbioReaderSchedule;
-                                timerTagInbioSchedule = new Timer(tcb, null, 5 * 1000, 30 * 1000);
+                                timerTagInbioSchedule = new Timer(_device_OnInbioReaderSchedule, null, 5 * 1000, 30 * 1000);
                             }
                         }
 
@@ -476,8 +475,7 @@ namespace AccessTrackControlManager
 
                             if (dtLines != null && dtLines.Rows.Count > 0)
                             {
-                                TimerCallback tcb = _device_OnInbioReaderSchedule;
-                                timerTagInbioSchedule = new Timer(tcb, null, 5 * 1000, 30 * 1000);
+                                timerTagInbioSchedule = new Timer(_device_OnInbioReaderSchedule, null, 5 * 1000, 30 * 1000);
                             }
                         }
 
@@ -486,8 +484,7 @@ namespace AccessTrackControlManager
                         DataTable dtdevicesPCBoxTV = _acTrack.Devs.GetDevicesById(_device.IdDevice);
                         if (dtdevicesPCBoxTV != null && dtdevicesPCBoxTV.Rows.Count > 0)
                         {
-                            TimerCallback tcbPCBoxTV = _device_OnPCBoxTV;
-                            timerPCBoxTV.Add(_device.IdDevice, new Timer(tcbPCBoxTV, _device.IdDevice, 5 * 1000, Convert.ToInt32(dtdevicesPCBoxTV.Rows[0]["secondsLinesSwitchTemplateDynamic"]) * 1000));
+                            timerPCBoxTV.Add(_device.IdDevice, new Timer(_device_OnPCBoxTV, _device.IdDevice, 5 * 1000, Convert.ToInt32(dtdevicesPCBoxTV.Rows[0]["secondsLinesSwitchTemplateDynamic"]) * 1000));
                         }
                         break;
                     case Devices.DeviceType.SupremaSDKOTG:

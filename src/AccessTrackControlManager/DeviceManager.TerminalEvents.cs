@@ -337,12 +337,10 @@ namespace AccessTrackControlManager
                 catch { }
             }
 
-            int tnaEvent = e.TnaEvent;
-
             AccessLogic.AccessEntities.CardRequisition cardRequisition = new AccessLogic.AccessEntities.CardRequisition(_acTrack.ClientId);
             Doors adoor = new Doors(_acTrack.ClientId);
 
-            ProcessNewMoviment(e.AttState, e.EnrollNumber, e.IdDevice, e.IpAddressDevice, e.MovementDate, e.NameDevice, e.VerifyMethod, adoor, false, cardRequisition, new Hashtable(), e.IdDevice, doorId, tnaEvent, e.EventType, e.WorkCode);
+            ProcessNewMoviment(e.AttState, e.EnrollNumber, e.IdDevice, e.IpAddressDevice, e.MovementDate, e.NameDevice, e.VerifyMethod, adoor, false, cardRequisition, new Hashtable(), e.IdDevice, doorId, e.TnaEvent, e.EventType, e.WorkCode);
         }
 
         private void _device_OnVerifyUserAnviz(object sender, DeviceConnVerifyEventArgs e)

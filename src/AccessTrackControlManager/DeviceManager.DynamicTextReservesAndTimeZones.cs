@@ -438,18 +438,18 @@ namespace AccessTrackControlManager
             {
                 string uri = "http" + "://" + ip + ":" + port + "/relays.cgi";
 
-                System.Net.WebRequest req1 = System.Net.WebRequest.Create(uri);
+                System.Net.WebRequest req = System.Net.WebRequest.Create(uri);
 
-                req1.Credentials = new NetworkCredential(communicationLogin, communicationPassword);
+                req.Credentials = new NetworkCredential(communicationLogin, communicationPassword);
 
-                req1.Method = "POST";
-                req1.ContentType = "";
-                req1.ContentLength = 0;
-                System.IO.Stream putread = req1.GetResponse().GetResponseStream();
-                putread.ReadTimeout = 1000;
-                System.IO.StreamReader readStream_1 = new System.IO.StreamReader(putread, Encoding.UTF8);
-                String val = readStream_1.ReadToEnd();
-                putread.Close();
+                req.Method = "POST";
+                req.ContentType = "";
+                req.ContentLength = 0;
+                System.IO.Stream responseStream = req.GetResponse().GetResponseStream();
+                responseStream.ReadTimeout = 1000;
+                System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream, Encoding.UTF8);
+                String val = readStream.ReadToEnd();
+                responseStream.Close();
 
                 char[] chkstatus = new char[11];
 

@@ -312,13 +312,13 @@ namespace AccessTrackControlManager
                             {
                                 if (doorID == Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["doorNumber"]))
                                 {
-                                    int imtAccess = Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["isTimeDoor"]);
+                                    int isTime = Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["isTimeDoor"]);
                                     int isAccess = Convert.ToInt32(dtDevicesInbioConfigurations.Rows[i]["isAccessDoor"]);
-                                    if (imtAccess == 0)
+                                    if (isTime == 0)
                                     {
                                         isTimeDevice = false;
                                     }
-                                    else if (imtAccess == 1)
+                                    else if (isTime == 1)
                                     {
                                         isTimeDevice = true;
                                     }

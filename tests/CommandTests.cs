@@ -38,7 +38,7 @@ namespace AccessTrack.Tests
             Assert.Equal("1234", user["password"]);
             Assert.True((bool)user["enabled"]);
             Assert.Equal(1, Count("usersDevices", "idDevices = @p0 AND number = 5", device));
-            Assert.False((bool)terminal.GetUsers(20).Rows[0]["enabled"]);
+            Assert.True((bool)terminal.GetUsers(20).Rows[0]["enabled"]);
             Assert.Empty(terminal.GetUsers(6).Rows);
             Assert.Empty(terminal.Logs);
             Assert.NotNull(terminal.ClockSetAt);

@@ -46,6 +46,7 @@ namespace AccessTrack.Tests
             terminal.IdentifyUser(-1, 1);
             Assert.Equal(1, Pulses(terminal, 1));
             terminal.IdentifyUser(20, 1);
+            terminal.WriteToLCD(0, 0, "x");
             terminal.IdentifyUser(20, 1); // within three seconds of the last visitor: ignored
             Assert.Equal(2, Pulses(terminal, 1));
             Assert.Equal("Acesso permitido,Fora do horário de acesso", MovInfos("employeeMoviments"));

@@ -24,6 +24,7 @@ namespace AccessTrack.Tests
         {
             string device = AddDevice("ZkTecoC3BioAccessPanel");
             string away = AddDevice("ZkTecoC3BioAccessPanel", false);
+            AddDevice("ZkTecoC3BioAccessPanel", false, null, ", isAdms", true); // never connected by this program: holds nothing pending
             AddEmployee(6);
             Sql("INSERT INTO employeesToDelete VALUES (5); INSERT INTO employeesToReactivate VALUES (6)");
             Start();
@@ -55,6 +56,7 @@ namespace AccessTrack.Tests
 
             Assert.Equal(new[] { 20 }, Terminal(device).GetUsers(0).Rows.Cast<DataRow>().Select(r => (int)r["dwEnrollNumber"]));
             Assert.Equal("C20", Terminal(device).GetUsers(20).Rows[0]["card"]);
+            Assert.True((bool)Terminal(device).GetUsers(20).Rows[0]["enabled"]);
             Assert.Equal("Processado como funcionário!", Message("C5"));
             Assert.Equal("Processado como visitante!", Message("C20"));
             Assert.Equal("Não foi encontrado utilizador com o respetivo cartão!", Message("C99"));
@@ -302,6 +304,7 @@ namespace AccessTrack.Tests
 
             DataTable users = Terminal(device).GetUsers(0);
             Assert.Equal("20 tz1", string.Join(";", users.Rows.Cast<DataRow>().Select(r => r["dwEnrollNumber"] + " " + r["timeZone"])));
+            Assert.True((bool)users.Rows[0]["enabled"]);
             Assert.Equal("20", Scalar("SELECT string_agg(number::text, ',') FROM usersDevices"));
         }
 

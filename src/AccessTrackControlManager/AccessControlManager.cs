@@ -69,7 +69,7 @@ namespace AccessTrackControlManager
                         if (conn.Enable)
                         {
                             bool ok = _deviceManager.DeleteUsers(deviceId, number, out customMessage);
-                            keepPending |= !ok && !conn.Connected;
+                            keepPending |= !ok && !conn.Connected && !conn.IsAdms;
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of delete number {0} From device {1}: {2}", number, conn.Name, ok));
                         }
                     }
@@ -100,7 +100,7 @@ namespace AccessTrackControlManager
                             }
 
                             bool ok = _deviceManager.SetUserDevice(deviceId, number, true, true, true, false, true, 0, 15, false, true, true, true, true, true, true, true);
-                            keepPending |= !ok && !conn.Connected;
+                            keepPending |= !ok && !conn.Connected && !conn.IsAdms;
                             AccessUtils.AccessUtils.Log.Debug(string.Format("Result of reactivate number {0} From device {1}: {2}", number, conn.Name, ok));
                         }
                     }

@@ -174,7 +174,7 @@ namespace AccessTrackControlManager
             DataRow row = visitor.Rows[0];
             string idVisitor = row["idVisitors"].ToString();
             return SendPerson(device, null, idVisitor, enrollNumber, row["name"].ToString(), row["password"].ToString(),
-                hasCard ? _acTrack.Visitors.VisitorAlreadyHasCard(idVisitor) : "", privilege, isEnabled && !userExpired && (bool)row["enabled"] && (bool)row["allowAccess"], doorsInBio,
+                hasCard ? _acTrack.Visitors.VisitorAlreadyHasCard(idVisitor) : "", privilege, isEnabled && (bool)row["enabled"] && (bool)row["allowAccess"], doorsInBio,
                 useTimeZone ? idTimeZones : "", hasFingerPrint, hasFace);
         }
 

@@ -14,6 +14,7 @@ namespace AccessLogic.AccessEntities
         public Employees(string clientId)
         {
             _clientId = clientId;
+            EmpMoviments = new EmployeeMoviments(clientId);
         }
 
         public string IdEmployees { get; private set; }

@@ -75,7 +75,7 @@ namespace AccessLogic.AccessEntities
         {
         }
 
-        public string MovimentType { get; }
+        public string MovimentType { get; } = string.Empty;
 
         public void AddMoveDB()
         {
@@ -120,7 +120,7 @@ namespace AccessLogic.AccessEntities
             _values = new object[] { idVisitor, date, movimentType, idDevice, text, movInfo, door.IdDoor, doorMovimentType, cardNumber, doorID };
         }
 
-        public string MovimentType { get; }
+        public string MovimentType { get; } = string.Empty;
 
         public bool IsDuplicatedMovementLog(int number, DateTime date) =>
             (long)Db.ExecuteScalar(_clientId, "SELECT count(*) FROM visitorMoviments m JOIN visitors v ON v.idVisitors = m.idVisitors WHERE v.number = @p0 AND m.date = @p1",

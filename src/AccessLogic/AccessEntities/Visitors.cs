@@ -14,6 +14,7 @@ namespace AccessLogic.AccessEntities
         {
             _clientId = clientId;
             CardReq = new CardRequisition(clientId);
+            VisitorMovs = new VisitorMoviments(clientId);
         }
 
         public string IdVisitors { get; private set; }
